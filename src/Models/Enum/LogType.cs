@@ -1,0 +1,8 @@
+namespace Models.Enum;
+
+public enum LogType
+{
+    FlowControl,
+    Access,
+    Error
+}
