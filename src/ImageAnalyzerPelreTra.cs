@@ -92,8 +92,8 @@ public class ImageAnalyzerPelreTra: IDisposable, IAsyncDisposable
 
             // These run after provider selection because the caps depend on ActiveProvider. CPU
             // forces a single session, and GPU providers allow up to 4.
-            _minSessions = DetermineMinSessions();
             _maxSessions = DetermineMaxSessions();
+            _minSessions = DetermineMinSessions();
 
             AddSession(firstSession);
             // The first input name of the model is used for every session, since all sessions load

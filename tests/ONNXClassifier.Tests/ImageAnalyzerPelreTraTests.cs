@@ -68,4 +68,14 @@ public class ImageAnalyzerPelreTraTests
         Assert.Equal(100, result.Height);
         Assert.Equal(ExecutionProvider.CPU, result.Provider);
     }
+
+    [Fact]
+    public async Task Two_minimum_sessions_are_capped_to_the_one_CPU_session()
+    {
+        await using var analyzer = new ImageAnalyzerPelreTra(ModelPath, LabelsPath,
+            Labels(50, "red"), minSessions: 2);
+
+        Assert.Equal(1, analyzer.GetStats().TotalSessions);
+        Assert.True((await analyzer.AnalyzeAsync(Png(200, 100, Red, Black))).Success);
+    }
 }
