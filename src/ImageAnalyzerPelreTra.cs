@@ -32,8 +32,8 @@ public class ImageAnalyzerPelreTra: IDisposable, IAsyncDisposable
     private readonly CancellationTokenSource _disposeCts = new();
     private readonly bool _isGpuEnabled;
 
-    private static int _minSessions;
-    private static int _maxSessions;
+    private int _minSessions;
+    private int _maxSessions;
     private int _sessionCount;
     private long _totalQueued;
     private long _totalProcessed;
@@ -190,6 +190,15 @@ public class ImageAnalyzerPelreTra: IDisposable, IAsyncDisposable
         // The count of active operations lets disposal wait until every in-flight call has
         // returned its session.
         Interlocked.Increment(ref _activeOperations);
+
+        // Checked again after the increment, so a disposal that began after the check above either
+        // waits for this call or is seen here.
+        if (Volatile.Read(in _disposeStarted) == 1)
+        {
+            Interlocked.Decrement(ref _activeOperations);
+            throw new ObjectDisposedException(nameof(ImageAnalyzerPelreTra));
+        }
+
         InferenceSession? session = null;
         var sessionAcquired = false;
 
@@ -500,7 +509,7 @@ public class ImageAnalyzerPelreTra: IDisposable, IAsyncDisposable
         {
             try
             {
-                var options = CreateGpuSessionOptions();
+                using var options = CreateGpuSessionOptions();
                 options.AppendExecutionProvider_CUDA(deviceId);
                 // A CPU provider is appended so that operators the GPU provider cannot run fall
                 // back to the CPU inside the same session.
@@ -530,7 +539,7 @@ public class ImageAnalyzerPelreTra: IDisposable, IAsyncDisposable
         if (_isGpuEnabled && OperatingSystem.IsWindows())
             try
             {
-                var options = CreateGpuSessionOptions();
+                using var options = CreateGpuSessionOptions();
                 options.AppendExecutionProvider_DML(deviceId);
                 options.AppendExecutionProvider_CPU(1);
 
@@ -564,7 +573,8 @@ public class ImageAnalyzerPelreTra: IDisposable, IAsyncDisposable
 
         // No try/catch surrounds this call, so a failure to load even on CPU propagates and the
         // constructor cleans up and rethrows.
-        return new InferenceSession(modelPath, CreateCpuSessionOptions());
+        using var cpuOptions = CreateCpuSessionOptions();
+        return new InferenceSession(modelPath, cpuOptions);
     }
 
     /// <summary>
@@ -581,17 +591,17 @@ public class ImageAnalyzerPelreTra: IDisposable, IAsyncDisposable
         };
     }
 
-    private static InferenceSession CreateCudaSession(string modelPath, int deviceId)
+    private InferenceSession CreateCudaSession(string modelPath, int deviceId)
     {
-        var options = CreateGpuSessionOptions();
+        using var options = CreateGpuSessionOptions();
         options.AppendExecutionProvider_CUDA(deviceId);
         options.AppendExecutionProvider_CPU(1);
         return new InferenceSession(modelPath, options);
     }
 
-    private static InferenceSession CreateDirectMlSession(string modelPath, int deviceId)
+    private InferenceSession CreateDirectMlSession(string modelPath, int deviceId)
     {
-        var options = CreateGpuSessionOptions();
+        using var options = CreateGpuSessionOptions();
         options.AppendExecutionProvider_DML(deviceId);
         options.AppendExecutionProvider_CPU(1);
         return new InferenceSession(modelPath, options);
@@ -614,7 +624,7 @@ public class ImageAnalyzerPelreTra: IDisposable, IAsyncDisposable
         };
     }
 
-    private static SessionOptions CreateGpuSessionOptions()
+    private SessionOptions CreateGpuSessionOptions()
     {
         return new SessionOptions
         {

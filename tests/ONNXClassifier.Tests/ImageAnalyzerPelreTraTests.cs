@@ -8,8 +8,6 @@ using Xunit;
 
 namespace ONNXClassifier.Tests;
 
-// The tests share one class so that they run one after another: the analyzer keeps its session
-// limits in static fields.
 public class ImageAnalyzerPelreTraTests
 {
     private static readonly string Folder = Directory.CreateTempSubdirectory("onnxclassifier-tests").FullName;
